@@ -390,14 +390,14 @@ namespace BluetoothReaderManagementTool.Components
                         // failing error code is put back afterwards so the remove call does not
                         // overwrite it.
                         SetupDiCallClassInstaller(DI_FUNCTION.DIF_REMOVE, hDevInfo, pDevInfoData);
-                        Kernel32.SetLastError(lastError);
+                        Kernel32.SetLastError((uint)lastError);
                     }
                 }
                 var lastErr = Kernel32.GetLastError();
                 SetupDiDestroyDeviceInfoList(hDevInfo);
                 // Restores the last error so cleanup cannot hide the reason for a failure from the
                 // caller.
-                Kernel32.SetLastError(lastErr);
+                Kernel32.SetLastError((uint)lastErr);
                 return result;
             }
         }
