@@ -90,9 +90,10 @@ namespace BluetoothReaderManagementTool.Components {
 
         private void StartTimer()
         {
+            // Created before the loop starts, so RemoveWatcher always finds the token to cancel.
+            timerTokenSource = new CancellationTokenSource();
             timerTask = Task.Run(async () =>
             {
-                timerTokenSource = new CancellationTokenSource();
                 {
                     WaitHandle waitHandle = timerTokenSource.Token.WaitHandle;
                     // WaitOne returns true only once the token is cancelled. Until then the loop
@@ -125,6 +126,25 @@ namespace BluetoothReaderManagementTool.Components {
 
                 timerTask = null;
             });
+        }
+
+        /// <summary>
+        /// Ends the one-second loop and waits for it, so that two loops never share
+        /// timerTokenSource, then stops the watcher; the next CreateWatcher builds a fresh one.
+        /// Known readers stay.
+        /// </summary>
+        public void RemoveWatcher()
+        {
+            if (watcher != null)
+            {
+                Task loop = timerTask;
+                timerTokenSource?.Cancel();
+                loop?.Wait();
+
+                watcher.Stop();
+                watcher.Received -= Watcher_Received;
+                watcher = null;
+            }
         }
 
         public void CreateWatcher()
