@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BluetoothReaderManagementTool
+{
+    public partial class App : Application
+    {
+    }
+}
