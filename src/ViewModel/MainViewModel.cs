@@ -419,6 +419,7 @@ namespace BluetoothReaderManagementTool.ViewModel
                 if (status)
                 {
                     ShowMessageBox("Removed HID device successful.  Please use RALNONO Keyboard Configuration Tool to configure the device to reader mode");
+                    LaunchKeyboardConfigurationTool();
                 }
                 else
                 {
