@@ -140,14 +140,15 @@ namespace BluetoothReaderManagementTool.ViewModel
                     if (readerInfo.isHid)
                     {
                         match.Status = (readerInfo.deviceInstanceId == "") ? BTReader.State.NotRegistered : (readerInfo.connected ? BTReader.State.Online : BTReader.State.Offline);
+                        match.InstanceId = readerInfo.deviceInstanceId;
                     }
                     else
                     {
                         // A non-HID reader that is reported as found counts as online whatever its
                         // connected flag says.
+                        // A BLE find carries no instance id, so the row keeps the driver's.
                         match.Status = BTReader.State.Online;
                     }
-                    match.InstanceId = readerInfo.deviceInstanceId;
                     UpdateReader(match);
                     return;
                 }
