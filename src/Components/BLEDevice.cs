@@ -262,8 +262,9 @@ namespace BluetoothReaderManagementTool.Components {
                 }
 
                 // deviceInstanceId is empty here. EnumerateHIDDevices treats an empty id as not
-                // yet linked to an input device and fills it in.
-                return new ReaderInfo { name = device.Name, fwVersion = fwVersion, deviceInstanceId = "", isHid = isHid, connected = true, lastSeen = DateTime.Now.Ticks };
+                // yet linked to an input device and fills it in. A device that could not be
+                // opened gives a null name, which Watcher_Received does not add.
+                return new ReaderInfo { name = device?.Name, fwVersion = fwVersion, deviceInstanceId = "", isHid = isHid, connected = true, lastSeen = DateTime.Now.Ticks };
             }
         }
 
@@ -299,9 +300,12 @@ namespace BluetoothReaderManagementTool.Components {
                     {
                         ReaderInfo readerInfo = await GetReaderInfo(args.BluetoothAddress);
 
-                        readers.Add(readerInfo);
+                        if (readerInfo.name != null)
+                        {
+                            readers.Add(readerInfo);
 
-                        CallbackHandler(readerInfo, true);
+                            CallbackHandler(readerInfo, true);
+                        }
                     }
                 }
             }
@@ -319,14 +323,14 @@ namespace BluetoothReaderManagementTool.Components {
             try
             {
                 // Iterating backwards keeps RemoveAt from skipping the next element. Only linked
-                // HID entries missing from the device list are removed, and no callback is raised
-                // for them.
+                // HID entries missing from the device list are removed, each reported as dropped.
                 for (int i = readers.Count-1; i >= 0; i--)
                 {
                     if (readers[i].isHid && readers[i].deviceInstanceId != "")
                     {
                         if (devices.FirstOrDefault(d => d.Name == readers[i].name) == null)
                         {
+                            CallbackHandler(readers[i], false);
                             readers.RemoveAt(i);
                         }
                     }
