@@ -22,7 +22,7 @@ namespace BluetoothReaderManagementTool.ViewModel
                 Version v = Assembly.GetExecutingAssembly().GetName().Version;
                 if (v != null)
                 {
-                    version = $"{v.Major}.{v.Minor}.{v.Revision}";
+                    version = $"{v.Major}.{v.Minor}.{v.Build}";
                 }
                 return version;
             }
@@ -193,7 +193,7 @@ namespace BluetoothReaderManagementTool.ViewModel
         {
             // Add works on the single row at SelectedReaderIndex and only when that row is
             // NotRegistered.
-            return (!this.Processing && this.SelectedReaderIndex != -1 && Readers[this.SelectedReaderIndex].Status == BTReader.State.NotRegistered);
+            return (!this.Processing && this.SelectedReaderIndex != -1 && this.SelectedReaderIndex < Readers.Count && Readers[this.SelectedReaderIndex].Status == BTReader.State.NotRegistered);
         }
 
         private void AddCommandHandler(object param)
@@ -205,7 +205,8 @@ namespace BluetoothReaderManagementTool.ViewModel
                     lock (readersLock)
                     {
                         // The index is read again under the lock, because the list may have
-                        // changed since CanExecute was evaluated.
+                        // changed since CanExecute was evaluated; a row that went away is not added.
+                        if (SelectedReaderIndex < 0 || SelectedReaderIndex >= Readers.Count) return;
                         BTReader reader = Readers[SelectedReaderIndex];
                         if (reader.Status == BTReader.State.NotRegistered)
                         {
@@ -240,7 +241,7 @@ namespace BluetoothReaderManagementTool.ViewModel
 
         private bool RemoveCommandCanExecute(object param)
         {
-            return (!this.Processing && this.SelectedReaderIndex != -1 && Readers[this.SelectedReaderIndex].Status != BTReader.State.NotRegistered);
+            return (!this.Processing && this.SelectedReaderIndex != -1 && this.SelectedReaderIndex < Readers.Count && Readers[this.SelectedReaderIndex].Status != BTReader.State.NotRegistered);
         }
 
         private void RemoveCommandHandler(object param)
@@ -312,9 +313,10 @@ namespace BluetoothReaderManagementTool.ViewModel
             {
                 this.processing = value;
                 this.OnPropertyChanged("Processing");
-                // Processing is set from worker tasks, but the cursor override must run on the UI
-                // thread, so the setter blocks until the dispatcher has run it.
-                Application.Current.Dispatcher.Invoke(() =>
+                // Processing is set from worker tasks, some holding readersLock, but the cursor
+                // override must run on the UI thread, so the setter queues it there without
+                // waiting: a UI thread waiting for readersLock cannot deadlock with it.
+                Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     Cursor cursor = value ? Cursors.Wait : null;
                     Mouse.OverrideCursor = cursor;
