@@ -84,6 +84,7 @@ namespace BluetoothReaderManagementTool.Components
             }
 
             var matches = new List<MatchInfo>();
+            var searched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var root in roots)
             {
@@ -93,10 +94,9 @@ namespace BluetoothReaderManagementTool.Components
                 IEnumerable<string> vendorFolders;
                 try
                 {
-                    // Matching is by substring of the full path, so a root path that itself
-                    // contains the vendor name makes every folder under it a candidate.
+                    // Matching is by substring of the folder's own name, not of the root's path.
                     vendorFolders = Directory.EnumerateDirectories(root)
-                                             .Where(d => d.IndexOf(vendorName, StringComparison.OrdinalIgnoreCase) >= 0)
+                                             .Where(d => Path.GetFileName(d).IndexOf(vendorName, StringComparison.OrdinalIgnoreCase) >= 0)
                                              .ToList();
                 }
                 catch { vendorFolders = Array.Empty<string>(); }
@@ -115,9 +115,8 @@ namespace BluetoothReaderManagementTool.Components
                     var ordered = new List<string> { folder };
                     if (options.PreferExactVendorFolder)
                     {
-                        // When the exact folder exists it is searched before each candidate, so it
-                        // is searched again for every other candidate and its executables can
-                        // appear several times.
+                        // When the exact folder exists it is searched before the first candidate,
+                        // and skipped below when its own turn comes.
                         var exact = Path.Combine(root, vendorName);
                         if (!string.Equals(exact, folder, StringComparison.OrdinalIgnoreCase) && Directory.Exists(exact))
                             ordered.Insert(0, exact);
@@ -125,6 +124,7 @@ namespace BluetoothReaderManagementTool.Components
 
                     foreach (var vf in ordered)
                     {
+                        if (!searched.Add(vf)) continue;
                         try
                         {
                             var exes = EnumerateFilesWithDepthLimit(vf, exePrefix, options.MaxSearchDepth);
@@ -211,9 +211,11 @@ namespace BluetoothReaderManagementTool.Components
         public static Process LaunchFirstMatch(string vendorName, string exePrefix, Options options = null)
         {
             options ??= new Options();
-            // This overwrites the caller's option object, which stays changed after the call.
+            // The caller's option object gets its own LaunchFirstMatch back after the search.
+            bool launchFirstMatch = options.LaunchFirstMatch;
             options.LaunchFirstMatch = true;
             var matches = FindMatches(vendorName, exePrefix, options);
+            options.LaunchFirstMatch = launchFirstMatch;
             if (matches == null || matches.Count == 0) return null;
             var target = matches[0];
             var psi = new ProcessStartInfo(target.ExecutablePath)
