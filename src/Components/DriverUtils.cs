@@ -27,7 +27,7 @@ namespace BluetoothReaderManagementTool.Components
         private static readonly string ACR1555U = "ACR1555U";
         private static readonly string ACR1555U_HW_ID = HW_ID_PREFIX + ACR1555U;
 
-        private static readonly List<string> dictHwIds = new List<string>(1)
+        private static readonly List<string> hardwareIds = new List<string>(1)
         {
             ACR1555U_HW_ID
         };
@@ -77,12 +77,12 @@ namespace BluetoothReaderManagementTool.Components
                     ref devInfoData,
                     SPDRP.SPDRP_HARDWAREID,
                     out type,
-                    (IntPtr)buffer,
+                    buffer,
                     dwRequired,
                     out _))
                 {
                     // Reads up to the first null, which is the first entry of the multi-string.
-                    szHardwareId = Marshal.PtrToStringUni((IntPtr)buffer);
+                    szHardwareId = Marshal.PtrToStringUni(buffer);
                 }
             }
             return szHardwareId;
@@ -115,7 +115,7 @@ namespace BluetoothReaderManagementTool.Components
                         // The property is a multi-string but only its first entry is read, so a
                         // device matches only when its first hardware ID equals a known one
                         // exactly.
-                        if (dictHwIds.Any(v => v == szHardwareId))
+                        if (hardwareIds.Any(v => v == szHardwareId))
                         {
                             string szInstanceId = GetDeviceInstanceId(hDevInfo, ref devInfoData);
                             if (szInstanceId.Length > 0)
@@ -174,7 +174,7 @@ namespace BluetoothReaderManagementTool.Components
                     propchangeParams.StateChange = stateChangeAction;
                     propchangeParams.Scope = DICS_FLAG.DICS_FLAG_GLOBAL;
                     propchangeParams.HwProfile = 0;
-                    if (SetupDiSetClassInstallParams(hDevInfo, pDevInfoData, pPropchangeParams, (uint)pPropchangeParams.Size))
+                    if (SetupDiSetClassInstallParams(hDevInfo, pDevInfoData, pPropchangeParams, pPropchangeParams.Size))
                     {
                         // The result of this global change is ignored; only the config-specific
                         // change below decides the return value.
@@ -196,7 +196,7 @@ namespace BluetoothReaderManagementTool.Components
                 }
                 // The class install params must be set before SetupDiChangeState, which applies
                 // whatever DIF_PROPERTYCHANGE params are currently attached to the device.
-                if (SetupDiSetClassInstallParams(hDevInfo, pDevInfoData, pPropchangeParams, (uint)pPropchangeParams.Size) && SetupDiChangeState(hDevInfo, ref pDevInfoData.AsRef()))
+                if (SetupDiSetClassInstallParams(hDevInfo, pDevInfoData, pPropchangeParams, pPropchangeParams.Size) && SetupDiChangeState(hDevInfo, ref pDevInfoData.AsRef()))
                 {
                     SP_DEVINSTALL_PARAMS devInstallParams = StructHelper.InitWithSize<SP_DEVINSTALL_PARAMS>();
                     // DI_NEEDRESTART or DI_NEEDREBOOT on the device after the change means it will
@@ -244,7 +244,6 @@ namespace BluetoothReaderManagementTool.Components
                     }
                 }
 
-                var lastError = Kernel32.GetLastError();
                 SetupDiDestroyDeviceInfoList(hDevInfo);
                 return result;
             }
@@ -253,7 +252,7 @@ namespace BluetoothReaderManagementTool.Components
         private bool AddDeviceCallback(HDEVINFO hDevInfo, SafeCoTaskMemStruct<SP_DEVINFO_DATA> pDevInfoData, out bool rebootRequired)
         {
             bool success;
-            bool res = false;
+            bool rebootRequiredPart2 = false;
 
             // Disabling and then re-enabling the new device, with a pause between, restarts it
             // after the driver is installed.
@@ -261,7 +260,7 @@ namespace BluetoothReaderManagementTool.Components
             Thread.Sleep(3000);
             if (success)
             {
-                success = EnableDevice(DICS.DICS_ENABLE, hDevInfo, pDevInfoData, out res);
+                success = EnableDevice(DICS.DICS_ENABLE, hDevInfo, pDevInfoData, out rebootRequiredPart2);
             }
             // A device that could not be restarted is removed so that no half-configured reader is
             // left behind.
@@ -270,7 +269,7 @@ namespace BluetoothReaderManagementTool.Components
                 SetupDiCallClassInstaller(DI_FUNCTION.DIF_REMOVE, hDevInfo, pDevInfoData);
             }
 
-            rebootRequired = rebootRequiredPart1 || res;
+            rebootRequired = rebootRequiredPart1 || rebootRequiredPart2;
             return success;
         }
 
@@ -285,7 +284,7 @@ namespace BluetoothReaderManagementTool.Components
                 // The reader model is picked by the last segment of a hardware ID appearing in the
                 // name, so a name containing "ACR1555U" maps to ROOT\RALNONO\ACR1555U; a name
                 // with no known model installs nothing and returns false.
-                var hardwareId = dictHwIds.FirstOrDefault(x => name.Contains(x.Split('\\').Last()));
+                var hardwareId = hardwareIds.FirstOrDefault(x => name.Contains(x.Split('\\').Last()));
                 if (hardwareId != null
                     && InstallRootEnumeratedDriver(szInfFile, hardwareId, out string szInstanceId, out rebootRequiredPart1))
                 {
@@ -358,7 +357,7 @@ namespace BluetoothReaderManagementTool.Components
                             ref pDevInfoData.AsRef(),
                             SPDRP.SPDRP_HARDWAREID,
                             szHardwareIdStr,
-                            (uint)szHardwareIdStr.Size))
+                            szHardwareIdStr.Size))
                         {
                             result = false;
                         }
