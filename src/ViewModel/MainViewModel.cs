@@ -117,24 +117,24 @@ namespace BluetoothReaderManagementTool.ViewModel
         }
 
         /// <summary>
-        /// addRemove true means the reader was found or updated, false means it went away. Loss of
+        /// present true means the reader was found or updated, false means it went away. Loss of
         /// an unknown name is ignored.
         /// </summary>
-        private void FoundCallback(BLEDevice.ReaderInfo readerInfo, bool addRemove)
+        private void FoundCallback(BLEDevice.ReaderInfo readerInfo, bool present)
         {
             lock (readersLock)
             {
                 BTReader match = Readers.FirstOrDefault(reader => reader.Name.Equals(readerInfo.name));
                 if (match == null)
                 {
-                    if (addRemove)
+                    if (present)
                     {
                         AddReader(CreateBTReader(readerInfo));
                     }
                     return;
                 }
 
-                if (addRemove)
+                if (present)
                 {
                     match.IsHid = readerInfo.isHid;
                     if (readerInfo.isHid)
@@ -318,9 +318,7 @@ namespace BluetoothReaderManagementTool.ViewModel
                 // waiting: a UI thread waiting for readersLock cannot deadlock with it.
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    Cursor cursor = value ? Cursors.Wait : null;
-                    Mouse.OverrideCursor = cursor;
-                    return cursor;
+                    Mouse.OverrideCursor = value ? Cursors.Wait : null;
                 });
             }
         }
@@ -384,16 +382,16 @@ namespace BluetoothReaderManagementTool.ViewModel
         private bool AddDevice(BTReader reader)
         {
             // Without authentication the driver receives an empty master key.
-            byte[] szMasterkey = Array.Empty<byte>();
+            byte[] masterKey = Array.Empty<byte>();
             // RSAUtils.AddKey is called with the reader name before registering, and RemoveDevice
             // deletes it by the same name.
             RSAUtils.AddKey(reader.Name);
             if (this.IsAuthenticationEnabled)
             {
-                szMasterkey = RSAUtils.EncryptMasterKey(reader.Name, Utils.HexToBytes(AesKey));
+                masterKey = RSAUtils.EncryptMasterKey(reader.Name, Utils.HexToBytes(AesKey));
             }
             bool reboot;
-            bool status = driverUtils.AddDevice(reader.Name, szMasterkey, szInfFile, out reboot);
+            bool status = driverUtils.AddDevice(reader.Name, masterKey, szInfFile, out reboot);
             if (reboot)
             {
                 ShowMessageBox("Reboot required");
