@@ -256,7 +256,7 @@ namespace BluetoothReaderManagementTool.Components {
                             }
                         }
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                     }
                 }
